@@ -33,3 +33,20 @@ public interface ICommunicationEventSink
     /// </summary>
     ValueTask PublishAsync(CommunicationEvent communicationEvent, CancellationToken cancellationToken);
 }
+
+/// <summary>
+/// Inbound events leave TransmissionSucceeded, StatusCode, ErrorCode and Detail null.
+/// </summary>
+public sealed record CommunicationEvent(
+    DateTimeOffset Timestamp,
+    string RequestId,
+    BridgeCommandType CommandType,
+    CommunicationDirection Direction,
+    CommunicationStage Stage,
+    string Target,
+    string? RequestedState,
+    bool? TransmissionSucceeded,
+    int? StatusCode,
+    string? ErrorCode,
+    string? Detail,
+    TimeSpan Duration);

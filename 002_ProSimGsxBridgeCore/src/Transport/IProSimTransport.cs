@@ -21,3 +21,8 @@ public interface IProSimTransport
     Task<TransportResult> SendDoorAsync(DoorCommand command, CancellationToken cancellationToken);
     Task<TransportResult> SetGroundPowerAsync(GroundPowerCommand command, CancellationToken cancellationToken);
 }
+
+/// <summary>
+/// FailureKind is None on success; Detail says what went wrong.
+/// </summary>
+public sealed record TransportResult(bool Success, TransportFailureKind FailureKind, string? Detail);

@@ -109,7 +109,7 @@ public static class BridgeHost
             string requestId = GetRequestId(context);
             await context.RequestServices.GetRequiredService<ICommunicationEventSink>()
                 .PublishAsync(
-                    CreateEvent(requestId, BridgeCommandType.HealthCheck, CommunicationStage.Received, "bridge", "AVAILABLE", TimeSpan.Zero),
+                    CreateEvent(requestId, BridgeCommandType.Health, CommunicationStage.Received, "bridge", "AVAILABLE", TimeSpan.Zero),
                     context.RequestAborted)
                 .ConfigureAwait(false);
             return Results.Text("ProSimGsxBridge OK\n", "text/plain");
@@ -263,7 +263,7 @@ public static class BridgeHost
         int statusCode = result.FailureKind switch
         {
             TransportFailureKind.Timeout => StatusCodes.Status504GatewayTimeout,
-            TransportFailureKind.ProSimUnavailable => StatusCodes.Status503ServiceUnavailable,
+            TransportFailureKind.Unavailable => StatusCodes.Status503ServiceUnavailable,
             _ => StatusCodes.Status502BadGateway
         };
         return Results.Text($"ProSim command failed: {result.Detail}\n", statusCode: statusCode);
@@ -295,7 +295,7 @@ public static class BridgeHost
             DateTimeOffset.UtcNow,
             requestId,
             commandType,
-            CommunicationDirection.Inbound,
+            CommunicationDirection.GsxToBridge,
             stage,
             target,
             valueText,
@@ -325,8 +325,8 @@ public static class BridgeHost
                     DateTimeOffset.UtcNow,
                     requestId,
                     commandType,
-                    CommunicationDirection.Inbound,
-                    CommunicationStage.Rejected,
+                    CommunicationDirection.GsxToBridge,
+                    CommunicationStage.Failed,
                     target,
                     requestedState,
                     false,
