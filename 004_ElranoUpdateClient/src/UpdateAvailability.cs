@@ -11,7 +11,11 @@ public enum ApplicationCheckStatus
     Unavailable,
     TimedOut,
     Rejected,
-    LocalFailure
+    LocalFailure,
+    /// <summary>The signed record is older than the installed version, so its manifest must be updated.</summary>
+    ManifestUpdateRequired,
+    /// <summary>The signed record has a schema version that this client does not read.</summary>
+    UnsupportedSchema
 }
 
 public enum UpdateAvailability
@@ -30,9 +34,13 @@ public enum UpdateDownloadStatus
 
 public enum UpdateDownloadPhase
 {
+    /// <summary>Before the first byte.</summary>
+    Queued,
     Downloading,
     Verifying,
     Verified,
+    /// <summary>The verified file is moved into place.</summary>
+    Promoting,
     Cancelled,
     Failed
 }
