@@ -47,11 +47,11 @@ public sealed class UpdateCoordinator
             if (dialog is not null) return dialog;
             dialog = new UpdateDialog(host, text);
             dialog.CancelRequested += cancellation.Cancel;
-            // Closing the window during checking, queueing, download or handoff counts as a
+            // Closing the window during checking, verifying, download or handoff counts as a
             // cancel. Closing in any other state does not.
             dialog.FormClosed += (_, _) =>
             {
-                if (dialog.State is ViewState.Checking or ViewState.Queued
+                if (dialog.State is ViewState.Checking or ViewState.Verifying
                     or ViewState.Downloading or ViewState.Handoff)
                     cancellation.Cancel();
             };
@@ -84,12 +84,12 @@ public sealed class UpdateCoordinator
             token.ThrowIfCancellationRequested();
             switch (check.Status)
             {
-                // Ready with no Update falls to the default branch and reports the storage
+                // Completed with no Update falls to the default branch and reports the storage
                 // message.
-                case ApplicationCheckStatus.Ready when check.Update is not null:
+                case ApplicationCheckStatus.Completed when check.Update is not null:
                     if (check.Update.Status == UpdateAvailability.UpToDate)
                         return await ShowTerminal(ViewState.Current, UpdateUiOutcome.Current);
-                    if (check.Update.Status == UpdateAvailability.Removed)
+                    if (check.Update.Status == UpdateAvailability.Withdrawn)
                         return await ShowTerminal(
                             ViewState.Withdrawn, UpdateUiOutcome.Withdrawn, text.KeepUsing);
                     var offer = check.Update.Offer;
@@ -132,7 +132,7 @@ public sealed class UpdateCoordinator
                     return await ShowTerminal(
                         ViewState.Failed,
                         UpdateUiOutcome.Failed,
-                        check.Status == ApplicationCheckStatus.TrustFailure
+                        check.Status == ApplicationCheckStatus.Rejected
                             ? text.Trust
                             : text.Storage);
             }

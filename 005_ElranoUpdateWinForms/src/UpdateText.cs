@@ -19,7 +19,7 @@ internal sealed record UpdateText(string Title, string Installed, string Availab
     /// A null failure and any value not listed here both get the Storage message.
     /// </summary>
     public string Failure(UpdateDownloadFailure? failure) => failure switch
-    { UpdateDownloadFailure.Trust => Trust, UpdateDownloadFailure.Integrity => Integrity,
+    { UpdateDownloadFailure.InvalidOffer => Trust, UpdateDownloadFailure.Integrity => Integrity,
       UpdateDownloadFailure.Transport => Transport, _ => Storage };
 
     /// <summary>
