@@ -76,14 +76,14 @@ internal sealed class BridgeUpdateCoordinator : IUpdateHost, IDisposable
     {
         if (disposed || lifetime.IsCancellationRequested)
         {
-            return Task.FromResult(UpdateUiOutcome.DialogClosed);
+            return Task.FromResult(UpdateUiOutcome.Cancelled);
         }
         // At most one check runs at a time. A request made while one is pending returns
-        // CheckDeferred instead of starting another.
+        // Busy instead of starting another.
         var current = active;
         if (current is not null && !current.IsCompleted)
         {
-            return Task.FromResult(UpdateUiOutcome.CheckDeferred);
+            return Task.FromResult(UpdateUiOutcome.Busy);
         }
         active = automatic
             ? coordinator.CheckAutomaticallyAsync(lifetime.Token)

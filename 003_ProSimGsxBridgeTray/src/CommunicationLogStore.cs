@@ -63,14 +63,14 @@ public sealed class CommunicationLogStore : ICommunicationEventSink {
         cancellationToken.ThrowIfCancellationRequested();
         var changed = false;
         lock (gate) {
-            if (communicationEvent.Direction == CommunicationDirection.ProxyReceivedFromProSim && communicationEvent.Stage == CommunicationStage.Started && communicationEvent.CommandType is BridgeCommandType.Door or BridgeCommandType.GroundPower) {
+            if (communicationEvent.Direction == CommunicationDirection.GsxToBridge && communicationEvent.Stage == CommunicationStage.Received && communicationEvent.CommandType is BridgeCommandType.Door or BridgeCommandType.GroundPower) {
                 LastHandlerCall = communicationEvent.Timestamp; changed = true;
             }
             // A status event carries the state name in Target and a progress counter in
             // RequestedState. If the name is unknown, or the counter is unparsable or negative,
             // the event is ignored and does not count as a heartbeat.
-            if (communicationEvent.Direction == CommunicationDirection.ProxyReceivedFromProSim && communicationEvent.Stage == CommunicationStage.Started
-                && communicationEvent.CommandType == BridgeCommandType.Status
+            if (communicationEvent.Direction == CommunicationDirection.GsxToBridge && communicationEvent.Stage == CommunicationStage.Received
+                && communicationEvent.CommandType == BridgeCommandType.HandlerStatus
                 && HandlerStatusProtocol.TryParseState(communicationEvent.Target, out var reportedState)
                 && long.TryParse(communicationEvent.RequestedState, out var reportedProgress) && reportedProgress >= 0) {
                 var previous = HandlerState;
@@ -87,18 +87,18 @@ public sealed class CommunicationLogStore : ICommunicationEventSink {
                 }
                 changed = true;
             }
-            if ((communicationEvent.Direction == CommunicationDirection.BridgeSentToProSim
-                    && communicationEvent.Stage is CommunicationStage.TransmitSucceeded or CommunicationStage.TransmitFailed)
-                || (communicationEvent.Direction == CommunicationDirection.ProxyReceivedFromProSim && communicationEvent.Stage == CommunicationStage.Failed)) {
+            if ((communicationEvent.Direction == CommunicationDirection.BridgeToProSim
+                    && communicationEvent.Stage is CommunicationStage.Transmitted or CommunicationStage.Failed)
+                || (communicationEvent.Direction == CommunicationDirection.GsxToBridge && communicationEvent.Stage == CommunicationStage.Failed)) {
                 if (communicationEvent.CommandType is BridgeCommandType.Door or BridgeCommandType.GroundPower) {
-                    // Success needs both the TransmitSucceeded stage and an explicit true. A null
+                    // Success needs both the Transmitted stage and an explicit true. A null
                     // result counts as a failure.
-                    var succeeded = communicationEvent.Stage == CommunicationStage.TransmitSucceeded
+                    var succeeded = communicationEvent.Stage == CommunicationStage.Transmitted
                         && communicationEvent.TransmissionSucceeded == true;
                     // Proxy-side failures are logged but leave ProSimState unchanged. Only sends
                     // from the bridge update it.
-                    if (communicationEvent.Direction == CommunicationDirection.BridgeSentToProSim)
-                        ProSimState = succeeded ? TransmissionState.Successful : TransmissionState.Failed;
+                    if (communicationEvent.Direction == CommunicationDirection.BridgeToProSim)
+                        ProSimState = succeeded ? TransmissionState.Succeeded : TransmissionState.Failed;
                     operations.Insert(0, CreateOperation(communicationEvent, succeeded));
                     if (operations.Count > capacity) operations.RemoveRange(capacity, operations.Count - capacity);
                     changed = true;
@@ -119,7 +119,7 @@ public sealed class CommunicationLogStore : ICommunicationEventSink {
             return new(item.Timestamp, item.RequestId, item.CommandType, "Door", $"{source} → {requested}", succeeded,
                 succeeded ? "OK" : item.ErrorCode ?? "Failed", item.Detail);
         }
-        if (item.CommandType == BridgeCommandType.Status) {
+        if (item.CommandType == BridgeCommandType.HandlerStatus) {
             return new(item.Timestamp, item.RequestId, item.CommandType, "Handler", $"State → {item.Target}", true, "Status", null);
         }
         var requestedGroundPower = item.RequestedState.ToUpperInvariant() switch {

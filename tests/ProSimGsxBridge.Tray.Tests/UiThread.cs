@@ -1,3 +1,5 @@
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ProSimGsxBridge.Tray.Tests;
 
 /// <summary>
@@ -19,6 +21,31 @@ public static class UiThread
                 finally { Application.ExitThread(); }
             };
             Application.Run(form);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
+    }
+
+    /// <summary>
+    /// Runs an application context's message loop on its own STA thread, as Program does, with the
+    /// test body queued into it. The loop ends when the body ends or the context exits.
+    /// </summary>
+    public static void RunContext<T>(Func<T> create, Func<T, Task> body, int timeoutSeconds = 90) where T : ApplicationContext
+    {
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            using var context = create();
+            SynchronizationContext.Current!.Post(async _ =>
+            {
+                try { await body(context).WaitAsync(TimeSpan.FromSeconds(timeoutSeconds)); }
+                catch (Exception exception) { failure = exception; }
+                finally { context.ExitThread(); }
+            }, null);
+            Application.Run(context);
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
