@@ -78,6 +78,8 @@ public sealed class MainForm : Form
         settingsPage.Controls.Add(form);
 
         tabs = new TabControl { Dock = DockStyle.Fill };
+        // However the Settings tab is opened, its fields show the stored settings.
+        tabs.Selected += (_, e) => { if (e.TabPage == settingsPage) ShowSettings(); };
         tabs.TabPages.AddRange([statusPage, settingsPage]);
         Controls.Add(tabs);
         Controls.Add(cards);
@@ -193,8 +195,9 @@ public sealed class MainForm : Form
     private static RoundedSurface Card(StatusCardIcon icon, string title, out Label status)
     {
         var glyph = icon switch { StatusCardIcon.Bridge => "\u21C4", StatusCardIcon.ProSim => "\u2708", _ => "\u2699" };
-        var card = new RoundedSurface { Name = icon + "Card", Dock = DockStyle.Fill, Margin = new Padding(4), Padding = new Padding(12) };
-        status = new Label { Name = icon + "Status", Dock = DockStyle.Fill, BackColor = BridgeTheme.Surface };
+        // The status grows with its text below the title, and a text taller than the card scrolls within it.
+        var card = new RoundedSurface { Name = icon + "Card", Dock = DockStyle.Fill, Margin = new Padding(4), Padding = new Padding(12), AutoScroll = true };
+        status = new Label { Name = icon + "Status", Dock = DockStyle.Top, AutoSize = true, BackColor = BridgeTheme.Surface };
         card.Controls.Add(status);
         card.Controls.Add(new Label
         {

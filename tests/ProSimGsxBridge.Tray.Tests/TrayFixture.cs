@@ -59,7 +59,7 @@ public sealed class TrayFixture : IAsyncDisposable
     private static extern nint FindWindow(string? className, string title);
 
     [DllImport("user32.dll", EntryPoint = "PostMessageW")]
-    private static extern bool PostMessage(nint window, int message, nint wParam, nint lParam);
+    internal static extern bool PostMessage(nint window, int message, nint wParam, nint lParam);
 
     public async ValueTask DisposeAsync()
     {

@@ -102,20 +102,29 @@ public sealed class TrayTests
         await using var tray = await TrayFixture.StartAsync(bridgePort: 8765, proSimPort: TrayFixture.FreePort());
         Run(async _ =>
         {
+            var stored = new UserSettings(ProSimPort: 1, DoorTimeoutMilliseconds: 900);
+            tray.Settings.Save(stored);
             using var window = new MainForm(tray.Runtime, tray.Store, tray.Settings);
             window.Show();
-            window.ShowSettings();
+            // The Settings tab is clicked as a user clicks it.
+            var tabs = window.Controls.OfType<TabControl>().Single();
+            var header = tabs.GetTabRect(1);
+            var point = (header.Y + header.Height / 2) << 16 | (header.X + header.Width / 2);
+            TrayFixture.PostMessage(tabs.Handle, 0x0201, 1, point);
+            TrayFixture.PostMessage(tabs.Handle, 0x0202, 0, point);
             var port = Find<TextBox>(window, "ProSimPort");
+            await Until(() => port.Text != "");
+            Assert.Equal(["127.0.0.1", "1", "900", "2000"], new[] { "ProSimHost", "ProSimPort", "DoorTimeout", "GroundPowerTimeout" }.Select(name => Find<TextBox>(window, name).Text));
             var message = Find<Label>(window, "SettingsMessage");
             port.Text = "0";
             Find<Button>(window, "SaveSettings").PerformClick();
             Assert.Equal("ProSim port must be between 1 and 65535.", message.Text);
-            Assert.False(File.Exists(tray.Settings.Path));
+            Assert.Equal(stored, tray.Settings.Load());
 
             port.Text = tray.ProSimPort.ToString();
             Find<Button>(window, "SaveSettings").PerformClick();
             await Until(() => message.Text.Contains("new settings"));
-            Assert.Equal(tray.ProSimPort, tray.Settings.Load().ProSimPort);
+            Assert.Equal(stored with { ProSimPort = tray.ProSimPort }, tray.Settings.Load());
             Assert.Equal(HttpStatusCode.OK, (await tray.Client.GetAsync("/setdoor?door=exit4&value=1")).StatusCode);
             Assert.True(tray.ProSim.IsDoorOpen("exit4"));
         });
