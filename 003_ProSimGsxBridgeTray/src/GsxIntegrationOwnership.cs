@@ -66,7 +66,7 @@ public sealed class GsxIntegrationOwnership {
                     string? backup = null; string? backupHash = null;
                     // The copy is hashed again against the live file to catch a change made during
                     // the copy.
-                    if (change.Original != null) { backup = Path.Combine(sessionBackup, fileName); File.Copy(path, backup, false); backupHash = Hash(backup); if (Hash(path) != backupHash) throw new IOException("Original changed during backup: " + path); }
+                    if (change.Original != null) { backup = Path.Combine(sessionBackup, Guid.NewGuid().ToString("N") + "-" + fileName); File.Copy(path, backup, false); backupHash = Hash(backup); if (Hash(path) != backupHash) throw new IOException("Original changed during backup: " + path); }
                     owned = new() { Path = path, Created = change.Original == null, OriginalBackup = backup, OriginalHash = backupHash };
                     state.Files.Add(owned);
                 } else {
@@ -81,7 +81,7 @@ public sealed class GsxIntegrationOwnership {
                 }
                 // This rollback copy holds the current content and is separate from the original
                 // backup.
-                var rollback = File.Exists(path) ? Path.Combine(sessionBackup, fileName + ".rollback") : null;
+                var rollback = File.Exists(path) ? Path.Combine(sessionBackup, Guid.NewGuid().ToString("N") + "-" + fileName + ".rollback") : null;
                 if (rollback != null) File.Copy(path, rollback, false);
                 // The path is recorded right after the write so that a failed hash check still
                 // gets reverted.

@@ -237,7 +237,7 @@ public sealed class GsxIntegrationService(string? appDataRoot = null,
                     if (packageIsProSim) messages.Add($"Cannot safely inspect linked ProSim SimObjects/Airplanes: {package}");
                     continue;
                 }
-                foreach (var directory in Directory.EnumerateDirectories(airplanesDirectory))
+                foreach (var directory in SafeDirectories(airplanesDirectory))
                 {
                     token.ThrowIfCancellationRequested();
                     var config = Path.Combine(directory, "aircraft.cfg");

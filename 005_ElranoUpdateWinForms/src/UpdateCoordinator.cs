@@ -149,8 +149,10 @@ public sealed class UpdateCoordinator
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException
             or IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            // Unexpected argument, state, I/O, access and data errors all show the trust message.
-            return await ShowTerminal(ViewState.Failed, UpdateUiOutcome.Failed, text.Trust);
+            // Unexpected argument, state and data errors show the trust message; I/O and
+            // access errors show the storage message.
+            return await ShowTerminal(ViewState.Failed, UpdateUiOutcome.Failed,
+                exception is IOException or UnauthorizedAccessException ? text.Storage : text.Trust);
         }
         }
         finally

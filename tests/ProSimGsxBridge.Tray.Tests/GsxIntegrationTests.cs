@@ -122,7 +122,7 @@ public sealed class GsxIntegrationTests
     }
 
     [Fact]
-    public void ApplyRollsBackWhenATargetChanged()
+    public void ApplyRollsBackWhenATargetChangedAndBacksUpSameNamedFilesApart()
     {
         var root = Directory.CreateTempSubdirectory("gsx-apply-").FullName;
         var created = Path.Combine(root, "a", "gsx.cfg");
@@ -135,6 +135,13 @@ public sealed class GsxIntegrationTests
         Assert.False(File.Exists(created));
         Assert.Equal("edited meanwhile", File.ReadAllText(changed));
         Assert.False(File.Exists(Path.Combine(root, "data", "gsx-integration-ownership.json")));
+
+        // Two existing gsx.cfg files in one change list keep separate backups.
+        File.WriteAllText(created, "first");
+        ownership.Apply([new GsxFileMutation(created, "first", "new"), new GsxFileMutation(changed, "edited meanwhile", "new")]);
+        Assert.Equal("new", File.ReadAllText(changed));
+        Assert.Equal("Reverted 2 GSX integration files.", ownership.Uninstall().Summary);
+        Assert.Equal(("first", "edited meanwhile"), (File.ReadAllText(created), File.ReadAllText(changed)));
     }
 
     [Fact]

@@ -11,12 +11,12 @@ public sealed class ProSimOptions
     public int GroundPowerTimeoutMilliseconds { get; init; } = 2_000;
 
     /// <summary>
-    /// Host and Port go into the URI unescaped, so Validate needs to have passed first.
+    /// UriBuilder puts an IPv6 host in brackets. Validate needs to have passed first.
     /// </summary>
-    public Uri DoorWebSocketUri => new($"ws://{Host}:{Port}/data");
+    public Uri DoorWebSocketUri => new UriBuilder("ws", Host, Port, "data").Uri;
 
     public Uri GroundPowerUri(bool active)
-        => new($"http://{Host}:{Port}/xml?query=groundPower&active={active.ToString().ToLowerInvariant()}");
+        => new UriBuilder("http", Host, Port, "xml", $"?query=groundPower&active={active.ToString().ToLowerInvariant()}").Uri;
 
     public void Validate()
     {
