@@ -114,9 +114,9 @@ public sealed class GsxIntegrationOwnership {
     private GsxUninstallReport UninstallLocked() {
         CheckPath(backupFolder); var state = ReadState();
         if (state.Files.Count == 0) return new(0, []);
-        var all = new List<GsxIntegrationOwnership.OwnedFile>();
+        var kept = new List<OwnedFile>();
         var modified = new List<string>();
-        var restore = new List<(GsxIntegrationOwnership.OwnedFile File, bool FromBackup)>();
+        var restore = new List<(OwnedFile File, bool FromBackup)>();
         foreach (var item in state.Files) {
             var fileName = Path.GetFileName(item.Path);
             if (fileName is not ("gsx.cfg" or "gsx_handler.py")) throw new InvalidDataException("Unexpected GSX ownership path: " + item.Path);
@@ -125,7 +125,7 @@ public sealed class GsxIntegrationOwnership {
                 throw new IOException("Cannot verify original GSX backup: " + item.Path);
             // User-modified files stay in place and in the state, and the flag is persisted.
             if (item.UserModified || (File.Exists(item.Path) && !Hash(item.Path).Equals(item.InstalledHash, StringComparison.OrdinalIgnoreCase))) {
-                item.UserModified = true; modified.Add(item.Path); all.Add(item);
+                item.UserModified = true; modified.Add(item.Path); kept.Add(item);
             }
             else if (File.Exists(item.Path) || !item.Created) restore.Add((item, !item.Created));
         }
@@ -150,7 +150,7 @@ public sealed class GsxIntegrationOwnership {
                 written.Add((file.Path, rollback));
             }
             // Only user-modified entries remain owned after uninstall.
-            state.Files = all; SaveState(state); completed = true;
+            state.Files = kept; SaveState(state); completed = true;
         } catch {
             foreach (var item in written.AsEnumerable().Reverse()) {
                 // A null rollback means the target was absent and was filled from the backup, so

@@ -38,25 +38,25 @@ public static class VerifiedInstallerHandoff
         var fullPath = Path.GetFullPath(stagedPath);
         // FileShare.Read denies other writers while this stream is open, so the bytes hashed are
         // the bytes whose length was checked.
-        using var s = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        if (s.Length != expectedBytes)
+        using var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (stream.Length != expectedBytes)
         {
             throw new InvalidDataException("Staged installer size changed");
         }
 
-        using var h = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var buffer = new byte[80 * 1024];
         int read;
-        while ((read = s.Read(buffer)) != 0)
+        while ((read = stream.Read(buffer)) != 0)
         {
             // Cancellation is observed once per 80 KiB chunk.
             cancellationToken.ThrowIfCancellationRequested();
-            h.AppendData(buffer, 0, read);
+            hash.AppendData(buffer, 0, read);
         }
         cancellationToken.ThrowIfCancellationRequested();
 
         // Compares in time independent of where the digests differ.
-        if (!CryptographicOperations.FixedTimeEquals(h.GetHashAndReset(), Convert.FromHexString(expectedSha256)))
+        if (!CryptographicOperations.FixedTimeEquals(hash.GetHashAndReset(), Convert.FromHexString(expectedSha256)))
         {
             throw new InvalidDataException("Staged installer hash changed");
         }

@@ -15,17 +15,17 @@ internal static class ReleaseNotesView
         var orderedPattern = new Regex("^(\\s*)([0-9]+)[.)]\\s+(.+)$");
         foreach (var line in markdown.ReplaceLineEndings("\n").Split('\n'))
         {
-            var heading24Match = headingPattern.Match(line);
+            var headingMatch = headingPattern.Match(line);
             var bulletMatch = bulletPattern.Match(line);
             var orderedMatch = orderedPattern.Match(line);
             var start = view.TextLength;
             view.Select(start, 0);
             // The font is set on the empty selection before inserting, so the new text takes it;
             // non-heading lines go back to the control's font.
-            view.SelectionFont = heading24Match.Success ? heading : view.Font;
+            view.SelectionFont = headingMatch.Success ? heading : view.Font;
             // Headings win over list patterns. Ordered items are rewritten as "N.", so "3)" shows
             // as "3.".
-            view.SelectedText = heading24Match.Success ? $"{heading24Match.Groups[1].Value}\n"
+            view.SelectedText = headingMatch.Success ? $"{headingMatch.Groups[1].Value}\n"
                 : bulletMatch.Success ? $"\u2022 {bulletMatch.Groups[2].Value}\n"
                 : orderedMatch.Success
                     ? $"{orderedMatch.Groups[2].Value}. {orderedMatch.Groups[3].Value}\n"
