@@ -185,7 +185,7 @@ internal sealed record UpdateOperations(
             // A fresh checker is built and disposed for each check.
             using var checker = new ApplicationUpdateChecker(
                 host.MetadataBase, host.ProductId, host.TrustedKeys, host.ReplayStatePath,
-                host.RequireExistingReplayState, default(TimeSpan?));
+                host.RequireExistingReplayState, null);
             return await checker.CheckAsync(host.InstalledVersion, host.Language, token);
         }, (offer, progress, token) => downloader.StageAsync(
             offer, host.PrivateStagingRoot, progress, token), (offer, token) =>

@@ -1,14 +1,13 @@
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using Elrano.Update.Client;
-using TextRenderer = System.Windows.Forms.TextRenderer;
 
 namespace Elrano.Update.WinForms;
 
 internal sealed class UpdateDialog : Form, IProgress<UpdateDownloadProgress>
 {
     private readonly UpdateText text;
-    private readonly UpdateDialog.MeasuredGauge bar;
+    private readonly MeasuredGauge bar;
     private readonly Label heading;
     private readonly Label installed;
     private readonly Label available;
@@ -16,8 +15,8 @@ internal sealed class UpdateDialog : Form, IProgress<UpdateDownloadProgress>
     private readonly Label size;
     private readonly Label restart;
     private readonly RichTextBox notes;
-    private readonly UpdateDialog.RoundedButton secondary;
-    private readonly UpdateDialog.RoundedButton primary;
+    private readonly RoundedButton secondary;
+    private readonly RoundedButton primary;
     private readonly TableLayoutPanel body;
     private readonly TableLayoutPanel versionPanel;
     private readonly TableLayoutPanel notesPanel;
@@ -71,9 +70,9 @@ internal sealed class UpdateDialog : Form, IProgress<UpdateDownloadProgress>
             BackColor = Color.White,
             BorderStyle = BorderStyle.FixedSingle,
         };
-        bar = new UpdateDialog.MeasuredGauge { Name = "DownloadProgress", Dock = DockStyle.Fill };
-        secondary = new UpdateDialog.RoundedButton { Name = "SecondaryAction", TabIndex = 0 };
-        primary = new UpdateDialog.RoundedButton { Name = "UpdateNow", TabIndex = 1 };
+        bar = new MeasuredGauge { Name = "DownloadProgress", Dock = DockStyle.Fill };
+        secondary = new RoundedButton { Name = "SecondaryAction", TabIndex = 0 };
+        primary = new RoundedButton { Name = "UpdateNow", TabIndex = 1 };
         heading.Font = headingFont;
         ForeColor = Ink;
         BackColor = Color.FromArgb(247, 250, 252);

@@ -42,7 +42,7 @@ public static class BridgeHost
         {
             // Turns off HttpClient's own 100-second default timeout. Any time limit must come from
             // the transport or the cancellation token.
-            client.Timeout = global::System.Threading.Timeout.InfiniteTimeSpan;
+            client.Timeout = Timeout.InfiniteTimeSpan;
         });
         if (eventSink is null)
             builder.Services.AddSingleton<ICommunicationEventSink, LoggingCommunicationEventSink>();
@@ -58,17 +58,17 @@ public static class BridgeHost
         return app;
     }
 
-    private static BridgeOptions BindBridgeOptions(Microsoft.Extensions.Configuration.IConfiguration configuration)
+    private static BridgeOptions BindBridgeOptions(IConfiguration configuration)
     {
         // A missing section falls back to defaults, which are still validated.
-        BridgeOptions options = configuration.GetSection("Bridge").Get<BridgeOptions>() ?? new BridgeOptions();
+        BridgeOptions options = configuration.GetSection(BridgeOptions.SectionName).Get<BridgeOptions>() ?? new BridgeOptions();
         options.Validate();
         return options;
     }
 
-    private static ProSimOptions BindProSimOptions(Microsoft.Extensions.Configuration.IConfiguration configuration)
+    private static ProSimOptions BindProSimOptions(IConfiguration configuration)
     {
-        ProSimOptions options = configuration.GetSection("ProSim").Get<ProSimOptions>() ?? new ProSimOptions();
+        ProSimOptions options = configuration.GetSection(ProSimOptions.SectionName).Get<ProSimOptions>() ?? new ProSimOptions();
         options.Validate();
         return options;
     }
